@@ -26,7 +26,7 @@ namespace BELRENO
             string year = System.DateTime.Now.ToString("yyyy");
             string month = System.DateTime.Now.ToString("MM");
             if ((dpMonthYear.Text ?? "") == "") dpMonthYear.Text = month + "-" + year;
-            SiteID = ConfigurationManager.AppSettings["SiteID"] as string;
+            SiteID = ConfigurationManager.AppSettings["SiteID"];
 
         }
 
