@@ -160,12 +160,10 @@ namespace BELRENO
                                 else if (currCell > 5)
                                 {
 
-                                    string columnName = cCell.HeaderText;
                                     string metricMinimum = ((DataRowView)e.Row.DataItem).Row.ItemArray[4].ToString().Trim();
                                     string metricMaximum = ((DataRowView)e.Row.DataItem).Row.ItemArray[5].ToString().Trim();
 
-                                    string attributeName = this.dataMonthly.ID;
-                                    string[] parts = attributeName.Split(';');
+                                    string[] parts = this.dataMonthly.ID.Split(';');
                                     string cYear = parts[0];
                                     string cMonth = parts[1];
 
