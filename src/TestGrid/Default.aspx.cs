@@ -151,11 +151,11 @@ namespace BELRENO
                             }
                             else if ((int)((DataRowView)e.Row.DataItem).Row.ItemArray[currCell] > 0)
                             {
-                                BoundField cCell = (BoundField)((DataControlFieldCell)e.Row.Cells[currCell]).ContainingField;///Grab the header of the assigned column
+                                BoundField column = (BoundField)((DataControlFieldCell)e.Row.Cells[currCell]).ContainingField;///Grab the header of the assigned column
 
                                 if (currCell <= 5)
                                 {
-                                    cCell.Visible = false;
+                                    column.Visible = false;
                                 }
                                 else if (currCell > 5)
                                 {
